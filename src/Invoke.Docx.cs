@@ -12,6 +12,239 @@ using System.Xml;
 internal sealed class NodeFilter
 {
     private DocumentContext context;
+    private DocumentDataSource parameters;
+    private List<XmlNode> brokenRuns = new List<XmlNode>();
+
+    public void SetContext(DocumentContext value)
+    {
+        context = value;
+    }
+
+    /// <summary>
+    /// Fills the document's fields, data tables, sections and images. The rows of repeated tables
+    /// and sections are scopes on the context's data source stack, looked up before the parameters.
+    /// </summary>
+    public void Apply(XmlDocument document, DocumentDataSource parameters)
+    {
+        this.parameters = parameters;
+        Render(document);
+        // The breaks that fields put into their runs become paragraph breaks once all is filled.
+        brokenRuns.ForEach(new Action<XmlNode>(SplitParagraph));
+    }
+
+    private void Render(XmlNode node)
+    {
+        RenderEvents events = new RenderEvents();
+        events.AddTableHandler(new EventHandler<NodeEventArgs>(HandleTable));
+        events.AddParagraphHandler(new EventHandler<NodeEventArgs>(HandleSection));
+        events.AddFieldHandler(new EventHandler<NodeEventArgs>(HandleField));
+        events.AddImageHandler(new EventHandler<NodeEventArgs>(HandleImage));
+        events.Process(node);
+    }
+
+    private DataItemName[] Fields(XmlNode node)
+    {
+        return DataItemName.ParseMatches(node.InnerText, context.GetDataSource());
+    }
+
+    /// <summary>
+    /// Looks the name up in the row scopes, innermost first, then in the parameters, which give an
+    /// EmptyDataItem for a name they lack.
+    /// </summary>
+    private DataItem Lookup(DataItemName name)
+    {
+        foreach (DocumentDataSource scope in context.GetDataSourceStack())
+        {
+            if (scope.Keys.Contains(name))
+            {
+                return scope[name];
+            }
+        }
+        return parameters[name];
+    }
+
+    /// <summary>
+    /// Fills each field in the text of the paragraph's own runs; a node other than the run that
+    /// comes back (a hyperlink) takes the run's place.
+    /// </summary>
+    private void HandleField(object sender, NodeEventArgs args)
+    {
+        XmlNode paragraph = args.GetNode();
+        XmlNamespaceManager manager = DocumentRenderer.CreateNamespaceManager(paragraph.OwnerDocument);
+        // Runs of paragraphs nested in this one, as in text boxes, are left to their own paragraph.
+        int depth = paragraph.SelectNodes("ancestor-or-self::w:p", manager).Count;
+        foreach (XmlNode run in paragraph.SelectNodes(".//w:r[count(ancestor::w:p) = " + depth + "]", manager).Cast<XmlNode>().ToList())
+        {
+            string text = string.Concat(run.SelectNodes("w:t", manager).Cast<XmlNode>().Select(textNode => textNode.InnerText));
+            foreach (DataItemName name in DataItemName.ParseMatches(text, context.GetDataSource()))
+            {
+                XmlNode parent = run.ParentNode;
+                XmlNode next = run.NextSibling;
+                XmlNode result = Lookup(name).ApplyToXml(run, name, context);
+                if (result != run)
+                {
+                    parent.InsertBefore(result, next);
+                }
+                else if (context.GetNewLineStyle() == NewLineStyle.Paragraph && run.SelectSingleNode("w:br", manager) != null)
+                {
+                    brokenRuns.Add(run);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Repeats a table's template rows once per row of the table that a field in it names. Any
+    /// other table is walked like the body.
+    /// </summary>
+    private void HandleTable(object sender, NodeEventArgs args)
+    {
+        XmlNode table = args.GetNode();
+        DataItemName name = Fields(table).FirstOrDefault(field => Lookup(field) is TableDataItem);
+        if (name == null)
+        {
+            return;
+        }
+        args.SetHandled(true);
+        XmlNodeQuery query = new XmlNodeQuery();
+        query.SetContext(context);
+        query.SetDocument(table.OwnerDocument);
+        List<XmlNode> rows = query.CollectRenderableNodes(table);
+        Repeat(rows, name, rows[0]);
+    }
+
+    /// <summary>
+    /// A paragraph that opens a section repeats the nodes up to the paragraph that closes it, once
+    /// per row of the table named; the marker runs go.
+    /// </summary>
+    private void HandleSection(object sender, NodeEventArgs args)
+    {
+        XmlNode open = args.GetNode();
+        DataItemName name = Fields(open).FirstOrDefault(field => IsMarker(field, -870305782));
+        if (name == null)
+        {
+            return;
+        }
+        Func<DataItemName, bool> closes = field => IsMarker(field, -870305610) && field.Name == name.Name;
+        List<XmlNode> nodes = new List<XmlNode>();
+        XmlNode close = open.NextSibling;
+        for (; close != null && !Fields(close).Any(closes); close = close.NextSibling)
+        {
+            nodes.Add(close);
+        }
+        if (close == null)
+        {
+            return;
+        }
+        DataItemName end = Fields(close).First(closes);
+        Repeat(nodes, name, close);
+        RemoveMarker(open, name, false);
+        RemoveMarker(close, end, true);
+    }
+
+    /// <summary>
+    /// Only typed fields are compared with the section type, so plain fields never reach a hidden
+    /// string.
+    /// </summary>
+    private static bool IsMarker(DataItemName field, int marker)
+    {
+        return !string.IsNullOrEmpty(field.Type) && field.Type == ResourceStrings.ResolveString(-870305607)
+            && field.Format.ToUpper() == ResourceStrings.ResolveString(marker);
+    }
+
+    private void RemoveMarker(XmlNode paragraph, DataItemName marker, bool removeBefore)
+    {
+        if (DocumentTransforms.RemoveMatchingChildren(paragraph, marker.ToString(true, context.GetDataSource()), removeBefore) == null
+            && context.GetRemoveEmptyNodes())
+        {
+            paragraph.ParentNode.RemoveChild(paragraph);
+        }
+    }
+
+    /// <summary>
+    /// Puts rendered copies of the nodes before the given node once per row of the table named,
+    /// with the row in scope as that name, then takes the nodes out.
+    /// </summary>
+    private void Repeat(List<XmlNode> nodes, DataItemName name, XmlNode before)
+    {
+        TableDataItem table = Lookup(name) as TableDataItem;
+        foreach (DocumentDataSource row in table == null ? new List<DocumentDataSource>() : table.Rows)
+        {
+            DocumentDataSource scope = new DocumentDataSource();
+            scope[name.Name] = new ComplexObjectDataItem(row);
+            context.GetDataSourceStack().Push(scope);
+            // The copies are rendered inside a holder of the container's kind, standing where they
+            // go, so that sections among them find their ends and the document's namespaces apply.
+            XmlNode holder = before.ParentNode.InsertBefore(before.ParentNode.CloneNode(false), before);
+            nodes.ForEach(node => holder.AppendChild(node.CloneNode(true)));
+            Render(holder);
+            context.GetDataSourceStack().Pop();
+            while (holder.FirstChild != null)
+            {
+                before.ParentNode.InsertBefore(holder.FirstChild, holder);
+            }
+            before.ParentNode.RemoveChild(holder);
+        }
+        nodes.ForEach(node => node.ParentNode.RemoveChild(node));
+    }
+
+    /// <summary>
+    /// Replaces the picture that a drawing embeds when an ImageDataItem is set under its
+    /// relationship id; other pictures stay.
+    /// </summary>
+    private void HandleImage(object sender, NodeEventArgs args)
+    {
+        XmlElement picture = (XmlElement)args.GetNode().SelectSingleNode(".//*[@r:embed]", DocumentRenderer.CreateNamespaceManager(args.GetNode().OwnerDocument));
+        if (picture == null)
+        {
+            return;
+        }
+        DataItemName name = picture.GetAttribute("embed", Constant.R_NAMESPACE);
+        ImageDataItem image = Lookup(name) as ImageDataItem;
+        if (image != null)
+        {
+            image.ApplyToXml(picture, name, context);
+        }
+    }
+
+    /// <summary>
+    /// Ends the run's paragraph at each break in the run; each new paragraph keeps the paragraph's
+    /// properties and takes the rest of the run and the runs after it.
+    /// </summary>
+    private void SplitParagraph(XmlNode run)
+    {
+        XmlNode paragraph = run.ParentNode;
+        if (paragraph.Name != "w:p")
+        {
+            return;
+        }
+        XmlNamespaceManager manager = DocumentRenderer.CreateNamespaceManager(run.OwnerDocument);
+        XmlNode paragraphProperties = paragraph.SelectSingleNode("w:pPr", manager);
+        XmlNode runProperties = run.SelectSingleNode("w:rPr", manager);
+        foreach (XmlNode lineBreak in run.SelectNodes("w:br", manager).Cast<XmlNode>().Reverse().ToList())
+        {
+            XmlNode next = paragraph.CloneNode(false);
+            if (paragraphProperties != null)
+            {
+                next.AppendChild(paragraphProperties.CloneNode(true));
+            }
+            XmlNode rest = next.AppendChild(run.CloneNode(false));
+            if (runProperties != null)
+            {
+                rest.AppendChild(runProperties.CloneNode(true));
+            }
+            while (lineBreak.NextSibling != null)
+            {
+                rest.AppendChild(lineBreak.NextSibling);
+            }
+            run.RemoveChild(lineBreak);
+            while (run.NextSibling != null)
+            {
+                next.AppendChild(run.NextSibling);
+            }
+            paragraph.ParentNode.InsertAfter(next, paragraph);
+        }
+    }
 }
 
 internal sealed class XmlReportWriter
@@ -19,6 +252,19 @@ internal sealed class XmlReportWriter
     private XmlWriter writer;
     private StreamWriter streamWriter;
     private string outputPath;
+
+    /// <summary>
+    /// No code writes a report, so the writer goes to an empty sink and outputPath stays unset.
+    /// </summary>
+    public XmlWriter GetWriter()
+    {
+        if (writer == null)
+        {
+            streamWriter = new StreamWriter(Stream.Null);
+            writer = XmlWriter.Create(streamWriter);
+        }
+        return writer;
+    }
 }
 
 internal sealed partial class DocumentContext
@@ -748,6 +994,16 @@ internal sealed partial class XmlNodeQuery
     private sealed partial class NodeListHolder
     {
         public List<XmlNode> nodes;
+
+        public void ExcludeLeading(XmlNode node)
+        {
+            nodes.Remove(node);
+        }
+
+        public void ExcludePreceding(XmlNode node)
+        {
+            nodes.Remove(node);
+        }
     }
 }
 
@@ -756,5 +1012,13 @@ internal sealed partial class XmlNodeQuery
     private sealed partial class ContextHolder
     {
         public DocumentContext context;
+
+        /// <summary>
+        /// True when the context's data source holds a table under the name.
+        /// </summary>
+        public bool Matches(DataItemName name)
+        {
+            return context.GetDataSource()[name] is TableDataItem;
+        }
     }
 }

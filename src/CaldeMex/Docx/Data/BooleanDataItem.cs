@@ -58,7 +58,7 @@ namespace CaldeMex.Docx.Data
                 if (!Value.HasValue)
                 {
                     // Вернуть строковое представление пустого значения (из параметров)
-                    return GetRenderContext().GetOptions().EmptyValue;
+                    return GetRenderContext().GetDataSource().EmptyValue;
                 }
                 else
                 {
@@ -159,8 +159,9 @@ namespace CaldeMex.Docx.Data
             DocumentContext context)
         {
             // The raw format is stored before '|' is turned into ':', so ToString sees exactly
-            // what the expression carried.
+            // what the expression carried; the context gives ToString the EmptyValue.
             SetFormat(name.Format);
+            SetRenderContext(context);
             
             // Если задан формат булевого значения
             string s = name.Format.Replace('|', ':');
@@ -188,7 +189,7 @@ namespace CaldeMex.Docx.Data
             else
             {
                 // An empty format clears all three texts, but ToString then ignores them and
-                // prints the bool itself or the options' EmptyValue.
+                // prints the bool itself or the data source's EmptyValue.
                 TrueValue = string.Empty;
                 FalseValue = string.Empty;
                 NullValue = string.Empty;

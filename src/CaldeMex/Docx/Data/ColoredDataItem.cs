@@ -21,13 +21,13 @@ namespace CaldeMex.Docx.Data
 
         internal override XmlNode ApplyToXml(XmlNode doc, DataItemName name, DocumentContext context)
         {
-            // Remove clears the whole node content, and the marker lookups under Hide then find
-            // nothing to remove.
+            // Remove clears the whole node content, and the marker lookups under
+            // LeaveAndRemoveColor then find nothing to remove.
             if (Action == ColorAction.Remove)
             {
                 doc.InnerXml = string.Empty;
             }
-            if (Action == ColorAction.Hide)
+            if (Action == ColorAction.LeaveAndRemoveColor)
             {
                 XmlNode ColorSign = doc.SelectSingleNode("X:special_text[@class=\"Color\"]", DocumentRenderer.CreateNamespaceManager(doc.OwnerDocument));
                 // ReadRemoveValue returns the node's class attribute, which the XPath fixes as

@@ -29,6 +29,11 @@ namespace CaldeMex.Docx.Data
 		/// Transforms the text into MS Word .docx XML-markup for tabs.
 		/// </summary>
 		internal const string TabXml = "</w:t><w:tab xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"/><w:t xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\" >";
+
+		/// <summary>
+		/// Marks the start of the text that stands for a complex object as a whole.
+		/// </summary>
+		internal const string CommentBeginString = "<!--";
 		
 		/// <summary>
 		/// Maps a CLR data type to the DataItem type that wraps it; each data type may be
@@ -220,7 +225,8 @@ namespace CaldeMex.Docx.Data
 		{
 			// The name is stored so ToString overrides can read its Format.
 			Name = name;
-			string tag = name.ToString(true, context.ic());
+			// The tag is looked for as the node's XML writes it, so the '>' of "->" is "&gt;".
+			string tag = node.OwnerDocument.CreateTextNode(name.ToString(true, context.GetDataSource())).OuterXml;
 			// Tabs become four spaces and both CRLF and bare LF become a Word line break;
 			// HtmlEncode runs first so the inserted break markup is not escaped.
 			node.InnerXml = StringHelper.ReplaceIgnoreCase(

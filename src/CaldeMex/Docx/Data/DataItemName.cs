@@ -23,6 +23,11 @@ namespace CaldeMex.Docx.Data
 		private static Regex cacheRegex = DocumentDataSource.cachedRegex;
 
 		/// <summary>
+		/// The field that ProcessDocument fills with the local time.
+		/// </summary>
+		public static readonly DataItemName CurrentDate = "CurrentDate";
+
+		/// <summary>
 		/// Never exposed as null: both accessors turn null into an empty string.
 		/// </summary>
 		private string _namespace;

@@ -33,7 +33,7 @@ namespace CaldeMex.Docx.Data
 			XmlNode node, DataItemName name, DocumentContext context)
 		{
 			// Reads the data source's EmptyValue at render time; null renders as nothing.
-			SetEmptyValue(context.ic().EmptyValue ?? "");
+			SetEmptyValue(context.GetDataSource().EmptyValue ?? "");
 			return base.ApplyToXml(node, name, context);
 		}
 		public override string ToString()

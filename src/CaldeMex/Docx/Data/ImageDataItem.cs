@@ -7,16 +7,6 @@ using System.Xml;
 namespace CaldeMex.Docx.Data
 {
 	/// <summary>
-	/// A unit of measurement for the <see cref="ImageDataItem">ImageDataItem</see>.
-	/// </summary>
-	public enum Unit
-	{
-		Cm,
-		Inch,
-		Emu
-	};
-
-	/// <summary>
 	/// This class is used to insert an image into a document.
 	/// </summary>
 	[Serializable]
@@ -70,15 +60,17 @@ namespace CaldeMex.Docx.Data
 			Guid id = Guid.NewGuid();
 			context.cf(id, Image);
 
-			// This gets the parent <w:r> node.
-			XmlNode run = node.ParentNode.ParentNode;
+			XmlNode drawing = node;
+			// Climbs to the enclosing <w:drawing> node, whose inline holds the extent.
+			for(; drawing != null && drawing.Name != "w:drawing"; drawing = drawing.ParentNode)
+			{ }
 
 			XmlNode cell = node;
 			// Climbs to the enclosing table cell, or ends at null outside a table.
 			for(; cell != null && cell.Name != "w:tc"; cell = cell.ParentNode)
 			{ }
 
-			var imageExtent = run.SelectNodes(
+			var imageExtent = drawing.SelectNodes(
 				"wp:extent | wp:inline/wp:extent | wp:inline | wp:anchor",
 				DocumentRenderer.CreateNamespaceManager(node.OwnerDocument)).Cast<XmlNode>().FirstOrDefault(
 				x => x.Attributes["cx"] != null);
@@ -115,7 +107,7 @@ namespace CaldeMex.Docx.Data
 
 			XmlNode target = node;
 			// Points the image at the part registered under this id.
-			target.Attributes["embed"].Value = "r:" + id.ToString();
+			target.Attributes["r:embed"].Value = "r" + id.ToString();
 			return node;
 		}
 		public double? Width

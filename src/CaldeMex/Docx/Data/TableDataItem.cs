@@ -6,13 +6,6 @@ using System.Linq;
 
 namespace CaldeMex.Docx.Data
 {
-	public enum TableDetailsMethod
-	{
-		Unchanged,
-		Compliment,
-		Once,
-		Toggle
-	};
 	/// <summary>
 	/// This is a simple container for a list of data that you would like
 	/// to insert as a DataItem into a document, usually in the form
