@@ -497,9 +497,11 @@ internal sealed class TemplateProcessor
         int position = 0;
         foreach (DataItemName name in names)
         {
-            // Each search starts at the previous hit, so repeated names map to successive
+            // Each search starts just past the previous hit, so repeated names map to successive
             // positions in order. Matching ignores case under the current culture.
-            positions.Add(position = text.IndexOf(name.ToString(true, GetContext().GetDataSource()), position, StringComparison.CurrentCultureIgnoreCase));
+            string field = name.ToString(true, GetContext().GetDataSource());
+            positions.Add(position = text.IndexOf(field, position, StringComparison.CurrentCultureIgnoreCase));
+            position += field.Length;
         }
         if (names.Count != 0)
         {
@@ -549,13 +551,13 @@ internal sealed class TemplateProcessor
                 {
                     foreach (DataNode parent in nodeStack)
                     {
-                        if (parent.GetName() != name.Name
-                            && !(parent.GetName() == ResourceStrings.ResolveString(-870303501) && name.Name == (GetDefaultNamespace() ?? string.Empty)))
+                        if (parent.GetName() != name.Namespace
+                            && !(parent.GetName() == ResourceStrings.ResolveString(-870303501) && name.Namespace == (GetDefaultNamespace() ?? string.Empty)))
                         {
                             continue;
                         }
                         // This pops the top of the stack, which is the open section, and attaches
-                        // it to the matching parent.
+                        // it to the node named by the marker's namespace, as for fields.
                         DataNode section = nodeStack.Pop();
                         parent.AddChild(name.Name, section);
                         break;

@@ -7,7 +7,7 @@ using Xunit;
 
 public class ContextTests
 {
-    private const string Header = "<w:p><w:r><w:rPr><w:color w:val=\"0000FF\"/></w:rPr><w:t>h</w:t></w:r><w:r><w:rPr><w:color w:val=\"FF0000\"/></w:rPr><w:t>h</w:t></w:r></w:p>";
+    private const string Header = "<w:p><w:pPr><w:shd w:val=\"nil\"/></w:pPr><w:r><w:rPr><w:color w:val=\"0000FF\"/></w:rPr><w:t>h</w:t></w:r><w:r><w:rPr><w:color w:val=\"FF0000\"/></w:rPr><w:t>h</w:t></w:r></w:p>";
     private const string Body = "<w:p><w:pPr><w:shd w:val=\"clear\" w:fill=\"FFFF00\"/></w:pPr><w:r><w:rPr><w:color w:val=\"FF0000\"/></w:rPr><w:t>a</w:t></w:r></w:p>\n  "
         + "<w:p><w:r><w:rPr><w:color w:val=\"00FF00\"/></w:rPr><w:t>b</w:t></w:r></w:p>";
 
@@ -20,7 +20,7 @@ public class ContextTests
         string[] colors = DocumentRenderer.GetColorsUsed(path);
 
         File.Delete(path);
-        Assert.Equal(new[] { "0000FF", "FF0000", "00FF00", "clear" }, colors);
+        Assert.Equal(new[] { "0000FF", "FF0000", "00FF00", "FFFF00" }, colors);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public class DataApiTests
     private class Customer
     {
         public string City { get; set; }
+        public List<Order> Orders { get; set; }
     }
 
     private class Line
@@ -26,10 +27,11 @@ public class DataApiTests
     }
 
     [Fact]
-    public void ConvertFrom_builds_a_data_source_from_nested_objects_lists_and_a_self_reference()
+    public void ConvertFrom_builds_a_data_source_from_nested_objects_lists_and_cycles()
     {
         Order order = new Order { Name = "Ada", Customer = new Customer { City = "London" }, Lines = new List<Line> { new Line { Quantity = 2 }, new Line { Quantity = 5 } } };
         order.Self = order;
+        order.Customer.Orders = new List<Order> { order };
 
         DocumentDataSource data = DocumentDataSource.ConvertFrom(order);
 
@@ -38,6 +40,8 @@ public class DataApiTests
         TableDataItem lines = Assert.IsType<TableDataItem>(data["Lines"]);
         Assert.Equal(new[] { "2", "5" }, lines.Rows.ConvertAll(row => row["Quantity"].ToString()));
         Assert.IsType<EmptyDataItem>(data["Self"]);
+        TableDataItem orders = Assert.IsType<TableDataItem>(((ComplexObjectDataItem)data["Customer"]).InnerObject["Orders"]);
+        Assert.IsType<EmptyDataItem>(Assert.Single(orders.Rows)["Customer"]);
     }
 
     [Fact]

@@ -21,14 +21,14 @@ public class RendererTests
     [Fact]
     public void Apply_fills_fields_with_their_formats_and_member_calls()
     {
-        DocumentDataSource data = DocumentDataSource.ConvertFrom(new { Name = "Ada", Price = 12.5m, Born = new DateTime(1815, 12, 10), Paid = true, Customer = new { City = "London" } });
+        DocumentDataSource data = DocumentDataSource.ConvertFrom(new { Name = "Ada", Price = 12.5m, Born = new DateTime(1815, 12, 10), Paid = true, Customer = new { City = "London", Orders = new[] { new { Title = "T1" } } } });
         data["Maybe"] = (bool?)null;
         string table = "<w:tbl><w:tr><w:tc>" + Paragraph("{Name}") + "</w:tc></w:tr></w:tbl>";
 
         XmlDocument document = Docx.Render(Paragraph("Name: ", "{Name}") + Paragraph("{Price->N2}") + Paragraph("{Born->yyyy-MM-dd}")
-            + Paragraph("{Paid->Yes|No}", "{Maybe->Yes|No|Unknown}") + Paragraph("{Customer]City}") + table, data, out _);
+            + Paragraph("{Paid->Yes|No}", "{Maybe->Yes|No|Unknown}") + Paragraph("{Customer]City}", " ", "{Customer]Orders]0]Title}") + table, data, out _);
 
-        Assert.Equal(new[] { "Name: Ada", "12.50", "1815-12-10", "YesUnknown", "London", "Ada" }, Texts(document));
+        Assert.Equal(new[] { "Name: Ada", "12.50", "1815-12-10", "YesUnknown", "London T1", "Ada" }, Texts(document));
     }
 
     [Fact]
@@ -36,7 +36,7 @@ public class RendererTests
     {
         DocumentDataSource data = new DocumentDataSource();
         data.EmptyValue = "n/a";
-        data["Note"] = "a < b & c\tend\nnext";
+        data["Note"] = "a < b & c\tend\r\nnext";
         data["Flag"] = (bool?)null;
 
         XmlDocument document = Docx.Render(Paragraph("{Note}") + Paragraph("{Missing}", " ", "{Flag}"), data, out _);

@@ -153,14 +153,14 @@ namespace CaldeMex.Docx
                         colorList.Add(item.Attributes[Constant.W_VALUE_ATTRIBUTE].Value);
                     }
                 }
-                // Shading values come from the same w:val attribute, so shading and text colours
-                // share one de-duplicated list.
-                XmlNodeList shadingList = document.SelectNodes(@"//w:shd", DocumentRenderer.CreateNamespaceManager(document));
+                // A shading's colour is its w:fill attribute (w:val is its pattern); shading and
+                // text colours share one de-duplicated list.
+                XmlNodeList shadingList = document.SelectNodes(@"//w:shd[@w:fill]", DocumentRenderer.CreateNamespaceManager(document));
                 foreach (XmlNode item in shadingList)
                 {
-                    if (!colorList.Contains(item.Attributes[Constant.W_VALUE_ATTRIBUTE].Value))
+                    if (!colorList.Contains(item.Attributes["w:fill"].Value))
                     {
-                        colorList.Add(item.Attributes[Constant.W_VALUE_ATTRIBUTE].Value);
+                        colorList.Add(item.Attributes["w:fill"].Value);
                     }
                 }
             }

@@ -88,13 +88,14 @@ namespace CaldeMex.Docx.Data
 			Type itemType,
 			Stack<object> visited)
 		{
-			// Only these two data types get the visited stack passed to their constructor, so the
-			// chosen DataItem type must expose a (dataType, Stack<object>) constructor for them
-			// and a (dataType) constructor for all others.
-			if(dataType == typeof(ComplexObjectDataItem) ||
-				dataType == typeof(TableDataItem))
+			// Only these two DataItem types get the visited stack passed to their internal
+			// (dataType, Stack<object>) constructor; all others need a public (dataType) one.
+			if(itemType == typeof(ComplexObjectDataItem) ||
+				itemType == typeof(TableDataItem))
 			{
-				var constructor = itemType.GetConstructor(new[] { dataType, typeof(Stack<object>) });
+				var constructor = itemType.GetConstructor(
+					BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+					null, new[] { dataType, typeof(Stack<object>) }, null);
 				return constructor.Invoke(new object[] { data, visited }) as DataItem;
 			}
 			else
@@ -233,7 +234,7 @@ namespace CaldeMex.Docx.Data
 				node.InnerXml, tag,
 				// Escape HTML, and then split by <CR><LF>, then join with
 				// DataItem.NewLineXml
-				HttpUtility.HtmlEncode(this.ToString().Replace("\t", "    ")).Replace(Environment.NewLine, DataItem.NewLineXml).Replace("\n", DataItem.NewLineXml));
+				HttpUtility.HtmlEncode(this.ToString().Replace("\t", "    ")).Replace("\r\n", DataItem.NewLineXml).Replace("\n", DataItem.NewLineXml));
 			return node;
 		}
 		/// <summary>
