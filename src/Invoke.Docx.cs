@@ -309,7 +309,7 @@ internal sealed class TemplateProcessor
     private DataNode rootNode;
     private Stack<DataNode> nodeStack;
     private bool embedImages;
-    private List<string> ignoredNamespaces;
+    private List<string> ignoredNamespaces = new List<string>();
 
     /// <summary>
     /// This constructor chains with an empty default namespace and starts with no ignored
@@ -601,7 +601,8 @@ internal sealed class TemplateProcessor
 
     /// <summary>
     /// Gathers a table's fields by walking it with a new set of handlers while the table node is on
-    /// the stack. The table is then popped and attached to the node below it.
+    /// the stack. The table is then popped and attached to the node below it; an unnamed table's
+    /// children are attached there instead.
     /// </summary>
     private void HandleTable(object sender, NodeEventArgs args)
     {
@@ -625,7 +626,7 @@ internal sealed class TemplateProcessor
         }
         foreach (DataNode child in current.GetChildren().Values)
         {
-            GetCurrentNode().AddChild(current.GetName(), current);
+            GetCurrentNode().AddChild(child.GetName(), child);
         }
     }
 
@@ -841,7 +842,7 @@ internal static class DocumentTransforms
     {
         if (node.ChildNodes.Count == 0 || node.ChildNodes[0].Name != ResourceStrings.ResolveString(-870303457))
         {
-            node.AppendChild(node.OwnerDocument.CreateElement(ResourceStrings.ResolveString(-870304320), ResourceStrings.ResolveString(-870303598), ResourceStrings.ResolveString(-870304332)));
+            node.PrependChild(node.OwnerDocument.CreateElement(ResourceStrings.ResolveString(-870304320), ResourceStrings.ResolveString(-870303598), ResourceStrings.ResolveString(-870304332)));
         }
         XmlNode properties = node.ChildNodes[0];
         XmlElement hidden = properties.OwnerDocument.CreateElement(ResourceStrings.ResolveString(-870304320), ResourceStrings.ResolveString(-870303604), ResourceStrings.ResolveString(-870304332));

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 /// <summary>
@@ -26,8 +27,11 @@ public static class StringHelper
         int startingIndex = main.IndexOf(str1, StringComparison.CurrentCultureIgnoreCase);
         while (startingIndex != -1)
         {
+            // The matched text is removed by its own length, which culture rules may make differ
+            // from str1's, e.g. a decomposed accented letter.
+            CultureInfo.CurrentCulture.CompareInfo.IsPrefix(main.AsSpan(startingIndex), str1, CompareOptions.IgnoreCase, out int matchLength);
             StringBuilder sb = new StringBuilder(main);
-            sb.Remove(startingIndex, str1.Length);
+            sb.Remove(startingIndex, matchLength);
             sb.Insert(startingIndex, str2);
             main = sb.ToString();
             // The next search starts just past the inserted text, so a replacement that contains

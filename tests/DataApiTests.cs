@@ -24,6 +24,7 @@ public class DataApiTests
     private class Line
     {
         public int Quantity { get; set; }
+        public List<Line> Siblings { get; set; }
     }
 
     [Fact]
@@ -32,6 +33,7 @@ public class DataApiTests
         Order order = new Order { Name = "Ada", Customer = new Customer { City = "London" }, Lines = new List<Line> { new Line { Quantity = 2 }, new Line { Quantity = 5 } } };
         order.Self = order;
         order.Customer.Orders = new List<Order> { order };
+        order.Lines[0].Siblings = order.Lines;
 
         DocumentDataSource data = DocumentDataSource.ConvertFrom(order);
 
@@ -39,6 +41,7 @@ public class DataApiTests
         Assert.Equal("London", ((ComplexObjectDataItem)data["Customer"]).InnerObject["City"].ToString());
         TableDataItem lines = Assert.IsType<TableDataItem>(data["Lines"]);
         Assert.Equal(new[] { "2", "5" }, lines.Rows.ConvertAll(row => row["Quantity"].ToString()));
+        Assert.IsType<EmptyDataItem>(lines.Rows[0]["Siblings"]);
         Assert.IsType<EmptyDataItem>(data["Self"]);
         TableDataItem orders = Assert.IsType<TableDataItem>(((ComplexObjectDataItem)data["Customer"]).InnerObject["Orders"]);
         Assert.IsType<EmptyDataItem>(Assert.Single(orders.Rows)["Customer"]);

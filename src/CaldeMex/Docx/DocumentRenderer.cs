@@ -78,7 +78,8 @@ namespace CaldeMex.Docx
         public static DocumentDataSource GetDocumentParameters(Stream stream, string startToken, string endToken)
         {
             var package = new DocumentContext();
-            package.Read(Package.Open(stream));
+            using var opened = Package.Open(stream);
+            package.Read(opened);
             var documentList = package.GetOpenXmlDocuments();
             // The main document part is appended after the other Open XML parts, so it is always
             // processed last.
@@ -134,7 +135,8 @@ namespace CaldeMex.Docx
         public static string[] GetColorsUsed(Stream stream)
         {
             DocumentContext package = new DocumentContext();
-            package.Read(System.IO.Packaging.Package.Open(stream));
+            using var opened = System.IO.Packaging.Package.Open(stream);
+            package.Read(opened);
             List<string> listOfDocuments = package.GetOpenXmlDocuments();
             listOfDocuments.Add(Constant.DOCUMENT_XML);
             List<string> colorList = new List<string>();
@@ -245,7 +247,7 @@ namespace CaldeMex.Docx
                 // it is missing.
                 if (node.Attributes["w:dirty"] == null)
                 {
-                    node.Attributes.Append(document.CreateAttribute("w:dirty"));
+                    node.Attributes.Append(document.CreateAttribute("w:dirty", Constant.WORD_NAMESPACE));
                     node.Attributes["w:dirty"].Value = "1";//Handles whether the content placed inside the content controls are dirty (we need to refresh them)
                 }
             }

@@ -154,11 +154,12 @@ namespace CaldeMex.Docx.Data
 			);
 			if(dataType != null)
 			{
-				// Popped before construction, so a table built from this object does not see the
-				// object itself as already visited.
-				visited.Pop();
-				return DataItem.CreateDataItem(data, dataType,
+				// Popped only after construction, so a row that points back to this list or table
+				// becomes empty.
+				DataItem item = DataItem.CreateDataItem(data, dataType,
 					registeredTypes[dataType], visited);
+				visited.Pop();
+				return item;
 			}
 			// Otherwise, there is not a registered type for this object and,
 			// generally speaking, a ComplexObjectDataItem will be returned

@@ -57,7 +57,7 @@ namespace CaldeMex.Docx.Data
 		{
 			// Only Name and Namespace take part in equality, so names differing in Type, Format or
 			// member calls are equal keys.
-			if(obj.GetType() != GetType())
+			if(obj == null || obj.GetType() != GetType())
 				return false;
 			else if((obj as DataItemName).Name == Name &&
 				(obj as DataItemName).Namespace == (Namespace ?? String.Empty))

@@ -82,7 +82,7 @@ namespace CaldeMex.Docx.Data
 
 			// The cell extent is resized only when the image already fills or exceeds it in width
 			// or height.
-			if(cellExtent != null &&
+			if(cellExtent != null && imageExtent != null &&
 				(int.Parse(imageExtent.Attributes["cx"].Value) >= int.Parse(cellExtent.Attributes["cx"].Value)
 				|| int.Parse(imageExtent.Attributes["cy"].Value) >= int.Parse(cellExtent.Attributes["cy"].Value))
 			)
