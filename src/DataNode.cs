@@ -71,11 +71,6 @@ internal sealed partial class DataNode
         children[key] = child;
     }
 
-    public Dictionary<DataItemName, DataNode> GetParameters()
-    {
-        return children;
-    }
-
     /// <summary>
     /// A data source of the children's items, by name.
     /// </summary>

@@ -21,19 +21,14 @@ internal sealed partial class DocumentContext
         dataSource = value;
     }
 
-    public void Add(DocumentDataSource value)
-    {
-        SetDataSource(value);
-    }
-
-    public void Add(NewLineStyle value)
-    {
-        newLineStyle = value;
-    }
-
     public NewLineStyle GetNewLineStyle()
     {
         return newLineStyle;
+    }
+
+    public void SetNewLineStyle(NewLineStyle value)
+    {
+        newLineStyle = value;
     }
 
     /// <summary>
@@ -64,7 +59,7 @@ internal sealed partial class DocumentContext
         return ignoreMissingFields;
     }
 
-    public XmlReportWriter GetDocumentNode()
+    public XmlReportWriter GetReportWriter()
     {
         if (reportWriter == null)
         {
@@ -73,7 +68,7 @@ internal sealed partial class DocumentContext
         return reportWriter;
     }
 
-    public void Read(Package value)
+    public void SetPackage(Package value)
     {
         package = value;
     }
@@ -131,7 +126,7 @@ internal sealed partial class DocumentContext
     /// <summary>
     /// The current part: the one whose XML was read last.
     /// </summary>
-    public PackagePart cf()
+    public PackagePart GetCurrentPart()
     {
         return GetPart(path);
     }
@@ -139,22 +134,22 @@ internal sealed partial class DocumentContext
     /// <summary>
     /// Relates the current part to an external hyperlink under the id that WrapNodeWithId writes.
     /// </summary>
-    public void cf(Guid id, string url)
+    public void AddHyperlink(Guid id, string url)
     {
-        cf().CreateRelationship(new Uri(url, UriKind.RelativeOrAbsolute), TargetMode.External, Constant.R_NAMESPACE + "/hyperlink", ResourceStrings.ResolveString(-870305425) + id);
+        GetCurrentPart().CreateRelationship(new Uri(url, UriKind.RelativeOrAbsolute), TargetMode.External, Constant.R_NAMESPACE + "/hyperlink", ResourceStrings.ResolveString(-870305425) + id);
     }
 
     /// <summary>
     /// Adds an image part with the bytes and relates the current part to it under "r" + id.
     /// </summary>
-    public void cf(Guid id, byte[] image)
+    public void AddImage(Guid id, byte[] image)
     {
         PackagePart part = package.CreatePart(new Uri("/word/media/" + id + ".png", UriKind.Relative), "image/png");
         using (Stream stream = part.GetStream(FileMode.Create, FileAccess.Write))
         {
             stream.Write(image, 0, image.Length);
         }
-        cf().CreateRelationship(part.Uri, TargetMode.Internal, Constant.R_NAMESPACE + "/image", "r" + id);
+        GetCurrentPart().CreateRelationship(part.Uri, TargetMode.Internal, Constant.R_NAMESPACE + "/image", "r" + id);
     }
 
     /// <summary>
@@ -162,7 +157,7 @@ internal sealed partial class DocumentContext
     /// </summary>
     public byte[] GetImageData(string id)
     {
-        PackageRelationship relationship = cf().GetRelationship(id);
+        PackageRelationship relationship = GetCurrentPart().GetRelationship(id);
         using (Stream stream = package.GetPart(PackUriHelper.ResolvePartUri(relationship.SourceUri, relationship.TargetUri)).GetStream(FileMode.Open, FileAccess.Read))
         using (MemoryStream bytes = new MemoryStream())
         {

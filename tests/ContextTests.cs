@@ -51,9 +51,9 @@ public class ContextTests
         context.GetXmlDocument("/word/header1.xml");
         Guid id = Guid.NewGuid();
 
-        context.cf(id, new byte[] { 4, 5 });
+        context.AddImage(id, new byte[] { 4, 5 });
 
-        PackageRelationship relationship = context.cf().GetRelationship("r" + id);
+        PackageRelationship relationship = context.GetCurrentPart().GetRelationship("r" + id);
         Assert.StartsWith("/word/media/", relationship.TargetUri.ToString());
         Assert.Equal(new byte[] { 4, 5 }, context.GetImageData("r" + id));
     }

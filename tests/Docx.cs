@@ -51,7 +51,7 @@ internal static class Docx
     internal static DocumentContext Open(Stream stream, out XmlDocument document)
     {
         DocumentContext context = new DocumentContext();
-        context.Read(Package.Open(stream, FileMode.Open, FileAccess.ReadWrite));
+        context.SetPackage(Package.Open(stream, FileMode.Open, FileAccess.ReadWrite));
         document = context.GetXmlDocument(Constant.DOCUMENT_XML);
         return context;
     }
@@ -63,8 +63,8 @@ internal static class Docx
     {
         XmlDocument document;
         context = Open(Create(body), out document);
-        context.Add(data);
-        context.Add(data.NewLineStyle);
+        context.SetDataSource(data);
+        context.SetNewLineStyle(data.NewLineStyle);
         NodeFilter filter = new NodeFilter();
         filter.SetContext(context);
         filter.Apply(document, data);

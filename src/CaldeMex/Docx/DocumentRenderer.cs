@@ -79,7 +79,7 @@ namespace CaldeMex.Docx
         {
             var package = new DocumentContext();
             using var opened = Package.Open(stream);
-            package.Read(opened);
+            package.SetPackage(opened);
             var documentList = package.GetOpenXmlDocuments();
             // The main document part is appended after the other Open XML parts, so it is always
             // processed last.
@@ -94,9 +94,9 @@ namespace CaldeMex.Docx
                 // The token pair is handed to the processor through the shared context rather than
                 // as an argument, so each part's processor gets a fresh data source carrying these
                 // tokens.
-                documentParameters.GetContext().Add(new DocumentDataSource { StartingToken = startToken, EndingToken = endToken });
+                documentParameters.GetContext().SetDataSource(new DocumentDataSource { StartingToken = startToken, EndingToken = endToken });
                 documentParameters.ProcessNode(xmlDocument);
-                foreach (var param in documentParameters.GetRootNode().GetParameters())
+                foreach (var param in documentParameters.GetRootNode().GetChildren())
                 {
                     // A parameter without table data is wrapped in a one-row table. This way every
                     // value in the result is a TableDataItem, whether it came from a plain field
@@ -136,7 +136,7 @@ namespace CaldeMex.Docx
         {
             DocumentContext package = new DocumentContext();
             using var opened = System.IO.Packaging.Package.Open(stream);
-            package.Read(opened);
+            package.SetPackage(opened);
             List<string> listOfDocuments = package.GetOpenXmlDocuments();
             listOfDocuments.Add(Constant.DOCUMENT_XML);
             List<string> colorList = new List<string>();
@@ -199,9 +199,9 @@ namespace CaldeMex.Docx
             using (var packagePart = Package.Open(docxTemplateStream, FileMode.Open, FileAccess.ReadWrite))
             {
                 var package = new DocumentContext();
-                package.Read(packagePart);
-                package.Add(parameters);
-                package.Add(parameters.NewLineStyle);
+                package.SetPackage(packagePart);
+                package.SetDataSource(parameters);
+                package.SetNewLineStyle(parameters.NewLineStyle);
                 List<string> listOfDocuments = package.GetOpenXmlDocuments();
                 listOfDocuments.Add(Constant.DOCUMENT_XML);
                 listOfDocuments.ForEach((item) =>
@@ -267,7 +267,7 @@ namespace CaldeMex.Docx
             filter.Apply(document, parameters);
             // The writer is flushed so that all buffered output is in the document before it is
             // returned and stored in the package.
-            documentsPart.GetDocumentNode().GetWriter().Flush();
+            documentsPart.GetReportWriter().GetWriter().Flush();
             return (document);
         }
         /// <summary>

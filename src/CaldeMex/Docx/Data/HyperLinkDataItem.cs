@@ -48,8 +48,7 @@ namespace CaldeMex.Docx.Data
 		{
 			// A fresh id links this hyperlink node to its registered URL.
 			var id = Guid.NewGuid();
-			context.cf();
-			context.cf(id, this.Url);
+			context.AddHyperlink(id, this.Url);
 
 			// The wrapper node is returned while the original node still receives the link text
 			// below.

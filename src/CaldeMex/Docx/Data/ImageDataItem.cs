@@ -58,7 +58,7 @@ namespace CaldeMex.Docx.Data
 			XmlNode node, DataItemName name, DocumentContext context)
 		{
 			Guid id = Guid.NewGuid();
-			context.cf(id, Image);
+			context.AddImage(id, Image);
 
 			XmlNode drawing = node;
 			// Climbs to the enclosing <w:drawing> node, whose inline holds the extent.
