@@ -77,10 +77,10 @@ namespace CaldeMex.Docx
         /// <returns>An instance of <see cref="DocumentDataSource"/></returns>
         public static DocumentDataSource GetDocumentParameters(Stream stream, string startToken, string endToken)
         {
-            var package = new DocumentContext();
-            using var opened = Package.Open(stream);
-            package.SetPackage(opened);
-            var documentList = package.GetOpenXmlDocuments();
+            var context = new DocumentContext();
+            using var package = Package.Open(stream);
+            context.SetPackage(package);
+            var documentList = context.GetOpenXmlDocuments();
             // The main document part is appended after the other Open XML parts, so it is always
             // processed last.
             documentList.Add(Constant.DOCUMENT_XML);
@@ -88,15 +88,15 @@ namespace CaldeMex.Docx
             // Append all the merge field and table details to a dictionary
             foreach (var item in documentList)
             {
-                var xmlDocument = package.GetXmlDocument(item);
-                var documentParameters = new TemplateProcessor();
-                documentParameters.SetContext(package);
+                var xmlDocument = context.GetXmlDocument(item);
+                var processor = new TemplateProcessor();
+                processor.SetContext(context);
                 // The token pair is handed to the processor through the shared context rather than
                 // as an argument, so each part's processor gets a fresh data source carrying these
                 // tokens.
-                documentParameters.GetContext().SetDataSource(new DocumentDataSource { StartingToken = startToken, EndingToken = endToken });
-                documentParameters.ProcessNode(xmlDocument);
-                foreach (var param in documentParameters.GetRootNode().GetChildren())
+                processor.GetContext().SetDataSource(new DocumentDataSource { StartingToken = startToken, EndingToken = endToken });
+                processor.ProcessNode(xmlDocument);
+                foreach (var param in processor.GetRootNode().GetChildren())
                 {
                     // A parameter without table data is wrapped in a one-row table. This way every
                     // value in the result is a TableDataItem, whether it came from a plain field
@@ -134,15 +134,15 @@ namespace CaldeMex.Docx
         /// <returns>returns an list of hex representation of colors</returns>
         public static string[] GetColorsUsed(Stream stream)
         {
-            DocumentContext package = new DocumentContext();
-            using var opened = System.IO.Packaging.Package.Open(stream);
-            package.SetPackage(opened);
-            List<string> listOfDocuments = package.GetOpenXmlDocuments();
+            DocumentContext context = new DocumentContext();
+            using var package = Package.Open(stream);
+            context.SetPackage(package);
+            List<string> listOfDocuments = context.GetOpenXmlDocuments();
             listOfDocuments.Add(Constant.DOCUMENT_XML);
             List<string> colorList = new List<string>();
             foreach (string fileName in listOfDocuments)
             {
-                XmlDocument document = package.GetXmlDocument(fileName);
+                XmlDocument document = context.GetXmlDocument(fileName);
                 // Text colours are read from the w:val attribute of each run property colour
                 // element, across every part.
                 XmlNodeList colorNodeList = document.SelectNodes(@"//w:rPr/w:color", DocumentRenderer.CreateNamespaceManager(document));
@@ -196,19 +196,19 @@ namespace CaldeMex.Docx
             parameters[DataItemName.CurrentDate] = DateTime.Now;
             // The package is opened read-write on the caller's stream, so the filled document is
             // written back into that same stream.
-            using (var packagePart = Package.Open(docxTemplateStream, FileMode.Open, FileAccess.ReadWrite))
+            using (var package = Package.Open(docxTemplateStream, FileMode.Open, FileAccess.ReadWrite))
             {
-                var package = new DocumentContext();
-                package.SetPackage(packagePart);
-                package.SetDataSource(parameters);
-                package.SetNewLineStyle(parameters.NewLineStyle);
-                List<string> listOfDocuments = package.GetOpenXmlDocuments();
+                var context = new DocumentContext();
+                context.SetPackage(package);
+                context.SetDataSource(parameters);
+                context.SetNewLineStyle(parameters.NewLineStyle);
+                List<string> listOfDocuments = context.GetOpenXmlDocuments();
                 listOfDocuments.Add(Constant.DOCUMENT_XML);
                 listOfDocuments.ForEach((item) =>
                 {
-                    package.SetXmlDocument(item, DocumentRenderer.ModifyDocument(package.GetXmlDocument(item), parameters, package));
+                    context.SetXmlDocument(item, DocumentRenderer.ModifyDocument(context.GetXmlDocument(item), parameters, context));
                 });
-                package.Save().Close();
+                context.Save().Close();
             }
             // The stream is rewound after the package is closed, so the caller can read the result
             // from the start.
@@ -235,9 +235,9 @@ namespace CaldeMex.Docx
         /// </summary>
         /// <param name="document"><see cref="XmlDocument"/> is a the main XML document under processing</param>
         /// <param name="parameters"><see cref="DocumentDataSource"/></param>
-        /// <param name="documentsPart"><see cref="DocumentContext"/> holds all the parts of the package</param>
+        /// <param name="context"><see cref="DocumentContext"/> holds all the parts of the package</param>
         /// <returns>An instance of modified <see cref="XmlDocument"/></returns>
-        private static XmlDocument ModifyDocument(XmlDocument document, DocumentDataSource parameters, DocumentContext documentsPart)
+        private static XmlDocument ModifyDocument(XmlDocument document, DocumentDataSource parameters, DocumentContext context)
         {
             // Only content controls without any attribute whose name contains ":Lock" are
             // selected. Locked controls keep their current dirty state.
@@ -253,9 +253,9 @@ namespace CaldeMex.Docx
             }
             // Removal of empty nodes is switched on in the shared context before processing, so it
             // applies to every later part as well.
-            documentsPart.SetRemoveEmptyNodes(true);
+            context.SetRemoveEmptyNodes(true);
             TemplateProcessor processor = new TemplateProcessor();
-            processor.SetContext(documentsPart);
+            processor.SetContext(context);
             // An empty default namespace is set for the processor before it walks the document.
             processor.SetDefaultNamespace(string.Empty);
             processor.SetEmbedImages(true);
@@ -263,11 +263,11 @@ namespace CaldeMex.Docx
             // document after the processor has changed it.
             processor.ProcessNode(document);
             NodeFilter filter = new NodeFilter();
-            filter.SetContext(documentsPart);
+            filter.SetContext(context);
             filter.Apply(document, parameters);
             // The writer is flushed so that all buffered output is in the document before it is
             // returned and stored in the package.
-            documentsPart.GetReportWriter().GetWriter().Flush();
+            context.GetReportWriter().GetWriter().Flush();
             return (document);
         }
         /// <summary>
