@@ -29,16 +29,16 @@ internal sealed class NodeFilter
         this.parameters = parameters;
         Render(document);
         // The breaks that fields put into their runs become paragraph breaks once all is filled.
-        brokenRuns.ForEach(new Action<XmlNode>(SplitParagraph));
+        brokenRuns.ForEach(SplitParagraph);
     }
 
     private void Render(XmlNode node)
     {
         RenderEvents events = new RenderEvents();
-        events.AddTableHandler(new EventHandler<NodeEventArgs>(HandleTable));
-        events.AddParagraphHandler(new EventHandler<NodeEventArgs>(HandleSection));
-        events.AddFieldHandler(new EventHandler<NodeEventArgs>(HandleField));
-        events.AddImageHandler(new EventHandler<NodeEventArgs>(HandleImage));
+        events.AddTableHandler(HandleTable);
+        events.AddParagraphHandler(HandleSection);
+        events.AddFieldHandler(HandleField);
+        events.AddImageHandler(HandleImage);
         events.Process(node);
     }
 
@@ -430,7 +430,7 @@ internal sealed class TemplateProcessor
             DataNode imageNode = new DataNode();
             ImageDataItem image = new ImageDataItem();
             image.Image = GetContext().GetDataSource().Keys.Count == 0 ? GetContext().GetImageData(imageName) : new byte[0];
-            image.Name = (DataItemName)imageName;
+            image.Name = imageName;
             imageNode.SetItem(image);
             imageNode.SetKind(NodeKind.Image);
             imageNode.SetNodes(new List<XmlNode>(new XmlNode[] { args.GetNode() }));
@@ -446,12 +446,12 @@ internal sealed class TemplateProcessor
     public DocumentDataSource BuildDataSource(XmlNode node, bool includeImages)
     {
         RenderEvents events = new RenderEvents();
-        events.AddFieldHandler(new EventHandler<NodeEventArgs>(HandleField));
-        events.AddTableHandler(new EventHandler<NodeEventArgs>(HandleTable));
-        events.AddParagraphHandler(new EventHandler<NodeEventArgs>(RenderNodeText));
+        events.AddFieldHandler(HandleField);
+        events.AddTableHandler(HandleTable);
+        events.AddParagraphHandler(RenderNodeText);
         if (includeImages)
         {
-            events.AddImageHandler(new EventHandler<NodeEventArgs>(HandleImage));
+            events.AddImageHandler(HandleImage);
         }
         events.Process(node);
         DocumentDataSource dataSource = new DocumentDataSource();
@@ -459,17 +459,17 @@ internal sealed class TemplateProcessor
         {
             if (child.GetKind() == NodeKind.Scalar)
             {
-                dataSource[(DataItemName)child.GetName()] = (DataItem)child.GetName();
+                dataSource[child.GetName()] = child.GetName();
             }
             else if (child.GetKind() == NodeKind.Image)
             {
-                dataSource[(DataItemName)child.GetName()] = child.GetItem();
+                dataSource[child.GetName()] = child.GetItem();
             }
             else
             {
                 TableDataItem table = new TableDataItem();
                 table.AddRow(child.GetRow());
-                dataSource[(DataItemName)child.GetName()] = table;
+                dataSource[child.GetName()] = table;
             }
         }
         return dataSource;
@@ -612,10 +612,10 @@ internal sealed class TemplateProcessor
         table.SetNodes(new List<XmlNode>(new XmlNode[] { args.GetNode() }));
         nodeStack.Push(table);
         RenderEvents events = new RenderEvents();
-        events.AddTableHandler(new EventHandler<NodeEventArgs>(HandleTable));
-        events.AddFieldHandler(new EventHandler<NodeEventArgs>(HandleField));
-        events.AddParagraphHandler(new EventHandler<NodeEventArgs>(RenderNodeText));
-        events.AddImageHandler(new EventHandler<NodeEventArgs>(HandleImage));
+        events.AddTableHandler(HandleTable);
+        events.AddFieldHandler(HandleField);
+        events.AddParagraphHandler(RenderNodeText);
+        events.AddImageHandler(HandleImage);
         events.Process(args.GetNode());
         DataNode current = GetCurrentNode();
         nodeStack.Pop();
@@ -782,8 +782,8 @@ partial class XmlNodeQuery
     {
         NodeListHolder holder = new NodeListHolder();
         holder.nodes = new List<XmlNode>(SelectChildNodes(node).Cast<XmlNode>());
-        CollectLeadingNodes(node).ForEach(new Action<XmlNode>(holder.ExcludeLeading));
-        CollectPrecedingNodes(node).ForEach(new Action<XmlNode>(holder.ExcludePreceding));
+        CollectLeadingNodes(node).ForEach(holder.ExcludeLeading);
+        CollectPrecedingNodes(node).ForEach(holder.ExcludePreceding);
         return holder.nodes;
     }
 
@@ -791,7 +791,7 @@ partial class XmlNodeQuery
     {
         ContextHolder holder = new ContextHolder();
         holder.context = context;
-        return DataItemName.ParseMatches(node.InnerText, GetContext().GetDataSource()).Any(new Func<DataItemName, bool>(holder.Matches));
+        return DataItemName.ParseMatches(node.InnerText, GetContext().GetDataSource()).Any(holder.Matches);
     }
 
     public DocumentContext GetContext()
