@@ -59,7 +59,6 @@ namespace CaldeMex.Docx
 		public DocumentDataSource()
 		{
 			_internalSource = new Dictionary<DataItemName, DataItem>();
-			CurrentRegex = null;
 			_startingToken = "{";
 			_endingToken = "}";
 			SetSourceName(String.Empty);
@@ -68,8 +67,6 @@ namespace CaldeMex.Docx
 		}
 		public DocumentDataSource(Dictionary<DataItemName, DataItem> parameters)
 		{
-			_internalSource = new Dictionary<DataItemName, DataItem>();
-			CurrentRegex = null;
 			_startingToken = "{";
 			_endingToken = "}";
 			// Uses the caller's dictionary directly, so later changes on either side affect both.

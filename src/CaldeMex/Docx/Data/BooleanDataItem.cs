@@ -118,7 +118,7 @@ namespace CaldeMex.Docx.Data
         /// <summary>
         /// Значение, являющееся базовым для данного класса
         /// </summary>
-        public new Boolean? Value
+        public Boolean? Value
         {
             // The cast needs InnerData to hold a bool or null; any other type throws
             // InvalidCastException here.
@@ -164,25 +164,25 @@ namespace CaldeMex.Docx.Data
             SetRenderContext(context);
             
             // Если задан формат булевого значения
-            string s = name.Format.Replace('|', ':');
+            string separatedFormat = name.Format.Replace('|', ':');
             // Format is "true|false|null" (':' works too), and '%' inside a part stands for a
             // literal ':'. Example: "Yes|No%Maybe" gives TrueValue "Yes" and FalseValue
             // "No:Maybe", while "Yes:No" with no third part gives an empty NullValue.
-            if (!String.IsNullOrEmpty(s))
+            if (!String.IsNullOrEmpty(separatedFormat))
             {
                 // Скопировать значения из формата
-                string[] pp = s.Split(new char[] { ':' });
+                string[] parts = separatedFormat.Split(new char[] { ':' });
                 // '%' is swapped for ':' only after the split, so it never separates parts.
-                for (int i = 0; i < pp.Length; i++)
-                    pp[i] = pp[i].Replace('%', ':');
-                TrueValue = pp[0];
-                if (pp.Length > 1)
-                    FalseValue = pp[1];
+                for (int i = 0; i < parts.Length; i++)
+                    parts[i] = parts[i].Replace('%', ':');
+                TrueValue = parts[0];
+                if (parts.Length > 1)
+                    FalseValue = parts[1];
                 else
                     FalseValue = string.Empty;
                 
-                if (pp.Length > 2)
-                    NullValue = pp[2];
+                if (parts.Length > 2)
+                    NullValue = parts[2];
                 else
                     NullValue = string.Empty;
             }

@@ -27,16 +27,16 @@ namespace CaldeMex.Docx.Data
         /// <summary>
         /// Создать объект ComplexObjectDataItem
         /// </summary>
-        /// <param name="o">Значение сложного объекта o</param>
-        /// <param name="objects">Стек используемый для выявления циклических обращений при обработке
+        /// <param name="data">Значение сложного объекта data</param>
+        /// <param name="visited">Стек используемый для выявления циклических обращений при обработке
         /// рекурсивно структуры объекта.</param>
-        internal ComplexObjectDataItem(Object o, Stack<Object> objects)
+        internal ComplexObjectDataItem(Object data, Stack<Object> visited)
         {
             // Задать строковое значение для скалярной части объекта
-            ScalarText = DataItem.CommentBeginString + o.ToString();
+            ScalarText = DataItem.CommentBeginString + data.ToString();
 
             // Задать значение внутреннего объекта
-            InnerObject = DocumentDataSource.CreateFromObject(o, objects);
+            InnerObject = DocumentDataSource.CreateFromObject(data, visited);
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace CaldeMex.Docx.Data
         {
             // With no member calls in the expression, the "CommentBeginString + text" form is
             // printed as it is.
-            object p = ScalarText;
+            object value = ScalarText;
 
             // Если в выражении есть обращения к членам объекта, то
             if (Name.MemberCalls.Count() > 0)
@@ -102,19 +102,19 @@ namespace CaldeMex.Docx.Data
                 // Member calls resolve to a nested value. A DataItem result takes this item's
                 // format, and gets a new name first if it has none, so the format applies to the
                 // resolved value.
-                p = ResolveSelf();
+                value = ResolveSelf();
             }
 
-            if (p is DataItem)
+            if (value is DataItem item)
             {
-                if ((p as DataItem).Name == null)
+                if (item.Name == null)
                 {
-                    (p as DataItem).Name = new DataItemName();
+                    item.Name = new DataItemName();
                 }
-                (p as DataItem).Name.Format = Name.Format;
+                item.Name.Format = Name.Format;
             }
             // Вернуть строковое представление элемента
-            return p.ToString();
+            return value.ToString();
         }
     }
 }

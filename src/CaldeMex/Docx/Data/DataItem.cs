@@ -195,17 +195,17 @@ namespace CaldeMex.Docx.Data
 		{
 			return new DateDataItem(date);
 		}
-		public static implicit operator DataItem(decimal text)
+		public static implicit operator DataItem(decimal value)
 		{
-			return new NumberDataItem(text);
+			return new NumberDataItem(value);
 		}
-		public static implicit operator DataItem(double text)
+		public static implicit operator DataItem(double value)
 		{
-			return new NumberDataItem(text);
+			return new NumberDataItem(value);
 		}
-		public static implicit operator DataItem(long text)
+		public static implicit operator DataItem(long value)
 		{
-			return new NumberDataItem(text);
+			return new NumberDataItem(value);
 		}
 		/// <summary>
 		/// A null string still becomes a ScalarDataItem, which renders as an empty string.
@@ -259,13 +259,13 @@ namespace CaldeMex.Docx.Data
 			
 			// Walks base types until DataItem is found; reaching object means the type does not
 			// derive from DataItem.
-			for(Type i = dataItemType.BaseType;
-				i != null; i = i.BaseType)
+			for(Type baseType = dataItemType.BaseType;
+				baseType != null; baseType = baseType.BaseType)
 			{
-				if(i == typeof(object))
+				if(baseType == typeof(object))
 					throw new ArgumentOutOfRangeException(
 						"DataItem Type did not inherit from DataItem;  it is invalid.");
-				if(i == typeof(DataItem))
+				if(baseType == typeof(DataItem))
 					break;
 			}
 			registeredTypes.Add(dataType, dataItemType);

@@ -105,9 +105,8 @@ namespace CaldeMex.Docx.Data
 						Height.Value, Unit).ToString(NumberFormatInfo.InvariantInfo);
 			}
 
-			XmlNode target = node;
 			// Points the image at the part registered under this id.
-			target.Attributes["r:embed"].Value = "r" + id.ToString();
+			node.Attributes["r:embed"].Value = "r" + id.ToString();
 			return node;
 		}
 		public double? Width
